@@ -51,6 +51,43 @@ namespace EmoteSync
             }
         }
 
+        /// Joins the focus of this type and animation for the local player, switching to it when they
+        /// focus already. False while something is in the way: waitingFor names it, and canClear says
+        /// whether ClearWay clears it all. False with waitingFor null when no such focus is allowed here.
+        public static bool Join(FocusType focusType, int animState, out string waitingFor, out bool canClear)
+        {
+            waitingFor = null;
+            canClear = false;
+            TextChannelManager main = NetworkSingleton<TextChannelManager>.I;
+            TaskManager tasks = MonoSingleton<TaskManager>.I;
+            PlayerMovementController movement = main != null ? main.MainMovementController : null;
+            PlayerFocusController focus = movement != null ? movement.GetComponent<PlayerFocusController>() : null;
+            if (tasks == null || focus == null) return false;
+
+            bool switching = focus.IsFocus;
+            waitingFor = WaitingFor(tasks, focus, movement, switching, out canClear);
+            if (waitingFor != null) return false;
+
+            // The same type first, then any focus with the same animation, in the list for where the
+            // player is.
+            GameSettings settings = ScriptableSingleton<GameSettings>.I;
+            List<FocusType> types = Game.SimpledFocusTypes(focus);
+            List<int> anims = (movement.IsInWater ? Game.WaterFocusAnims : Game.LandFocusAnims).Invoke(settings) ?? new List<int>();
+            int index = Find(types, anims, animState, focusType, movement, settings, true);
+            if (index < 0) index = Find(types, anims, animState, focusType, movement, settings, false);
+            if (index < 0) return false;
+
+            // A free focus, not a seat spot's.
+            Game.FocusMainIndex(focus) = index;
+            Game.IsFocusChange(focus) = switching;
+            Game.ActiveFocusArea(focus) = null;
+            Game.SetCurrentFocusArea(focus, null);
+            Joining = true;
+            try { Game.SetFocus(focus); }
+            finally { Joining = false; }
+            return true;
+        }
+
         // Names the first thing keeping the player from joining, or null if nothing does; canClear says
         // whether everything found can be cleared by ClearWay.
         private static string WaitingFor(TaskManager tasks, PlayerFocusController focus, PlayerMovementController movement,

@@ -93,11 +93,19 @@ namespace EmoteSync
         private static readonly System.Func<PlayerFocusController, bool> IsFocusableMethod =
             HarmonyAccess.MethodDelegate<System.Func<PlayerFocusController, bool>>(
                 HarmonyAccess.Method(typeof(PlayerFocusController), "IsFocusable"));
-        private static readonly HarmonyAccess.FieldRef<GameSettings, List<int>> LandFocusAnims =
+        public static readonly HarmonyAccess.FieldRef<GameSettings, List<int>> LandFocusAnims =
             HarmonyAccess.FieldRefAccess<GameSettings, List<int>>("_animationStates");
-        private static readonly HarmonyAccess.FieldRef<GameSettings, List<int>> WaterFocusAnims =
+        public static readonly HarmonyAccess.FieldRef<GameSettings, List<int>> WaterFocusAnims =
             HarmonyAccess.FieldRefAccess<GameSettings, List<int>>("_animationStatesWater");
 
+        private static readonly System.Action<PlayerFocusController> SetFocusMethod =
+            HarmonyAccess.MethodDelegate<System.Action<PlayerFocusController>>(
+                HarmonyAccess.Method(typeof(PlayerFocusController), "SetFocus"));
+
+        /// <summary>
+        /// Starts the focus at FocusMainIndex, as the game does when the player picks one.
+        /// </summary>
+        public static void SetFocus(PlayerFocusController focus) => SetFocusMethod.Invoke(focus);
         public static void SetCurrentFocusArea(PlayerFocusController focus, FocusAreaController area) => SetCurrentFocusAreaMethod.Invoke(focus, area);
         public static bool IsFocusable(PlayerFocusController focus) => IsFocusableMethod.Invoke(focus);
 

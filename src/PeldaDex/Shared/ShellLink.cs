@@ -63,15 +63,16 @@ namespace PeldaDex.Shared
             AppDomain.CurrentDomain.SetData(TypingKey, Time.frameCount);
         }
 
-        public static Hashtable Table()
+        /// <summary>The shared table under the key: the commands, or another shared part's (PanelStack, IconBar).</summary>
+        public static Hashtable Table(string key = CommandsKey)
         {
             // AppDomain data is seen by every mod in the process; any non-Hashtable value under
             // the key is replaced by a new table.
-            Hashtable table = AppDomain.CurrentDomain.GetData(CommandsKey) as Hashtable;
+            Hashtable table = AppDomain.CurrentDomain.GetData(key) as Hashtable;
             if (table == null)
             {
                 table = new Hashtable();
-                AppDomain.CurrentDomain.SetData(CommandsKey, table);
+                AppDomain.CurrentDomain.SetData(key, table);
             }
             return table;
         }

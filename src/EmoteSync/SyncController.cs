@@ -69,7 +69,7 @@ namespace EmoteSync
             _panelBlocker = new ClickBlocker("Emote Sync window blocker");
             _promptBlocker = new ClickBlocker("Emote Sync prompt blocker");
             _lobby.MessageReceived += OnMessage;
-            _lobby.MemberLeft += id => Drop(id.m_SteamID);
+            _lobby.MemberLeft += id => Drop(id.m_SteamID, "left");
             _lobby.LobbyChanged += OnLobbyChanged;
             IconBar.Add(Plugin.PluginName, Icon.Pixels, () => Plugin.Settings.ShowIcon.Value, () => IsOn, Toggle, TogglePanel);
         }
@@ -184,9 +184,9 @@ namespace EmoteSync
             _noticeUntil = Time.unscaledTime + NoticeSeconds;
         }
 
-        private void Drop(ulong id)
+        private void Drop(ulong id, string what)
         {
-            if (_group.Remove(id)) Notice($"{Name(new CSteamID(id))} turned emote sync off.");
+            if (_group.Remove(id)) Notice($"{Name(new CSteamID(id))} {what}.");
         }
 
         private void OnMessage(CSteamID sender, string[] words)
@@ -204,7 +204,7 @@ namespace EmoteSync
                     if (_group.Add(id)) Notice($"{Name(sender)} has emote sync on.");
                     break;
                 case "off":
-                    Drop(id);
+                    Drop(id, "turned emote sync off");
                     break;
                 case "emote":
                     if (fromGroup && words.Length > 2 && int.TryParse(words[1], out int emote) && uint.TryParse(words[2], out uint tick)

@@ -269,12 +269,12 @@ namespace EmoteSync
         /// <summary>Joins the waiting focus if nothing is in the way; gives up once JoinWaitSeconds have passed.</summary>
         private void TryJoin()
         {
-            string focusName = $"{Name(_joinFrom)}'s {Game.FocusName(_joinType)}";
             bool joined = FocusJoin.Join(_joinType, _joinAnim, out string why, out _canClear);
-            if (joined) Notice($"Joined {focusName}.");
-            else if (why == null) Notice($"Can't join {focusName} here.");
-            else if (Time.unscaledTime >= _joinUntil) Notice($"Gave up joining {focusName} ({why} first).");
-            _waitingFor = joined || why == null || Time.unscaledTime >= _joinUntil ? null : why;
+            bool done = joined || why == null || Time.unscaledTime >= _joinUntil;
+            _waitingFor = done ? null : why;
+            if (!done) return;
+            string focusName = $"{Name(_joinFrom)}'s {Game.FocusName(_joinType)}";
+            Notice(joined ? $"Joined {focusName}." : why == null ? $"Can't join {focusName} here." : $"Gave up joining {focusName} ({why} first).");
         }
     }
 }

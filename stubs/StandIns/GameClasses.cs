@@ -18,11 +18,7 @@ public class MonoSingleton<T> : MonoBehaviour where T : MonoBehaviour
     public static T I => _instance != null ? _instance : _instance = FindAnyObjectByType<T>();
 }
 
-public class NetworkSingleton<T> : MonoBehaviour where T : MonoBehaviour
-{
-    private static T _instance;
-    public static T I => _instance != null ? _instance : _instance = FindAnyObjectByType<T>();
-}
+public class NetworkSingleton<T> : MonoSingleton<T> where T : MonoBehaviour { }
 
 public class ScriptableSingleton<T> : ScriptableObject where T : ScriptableObject
 {

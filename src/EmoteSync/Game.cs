@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using PurrNet;
 using PurrNet.Modules;
 using Steamworks;
 using UnityEngine;
-using HarmonyAccess = HarmonyLib.AccessTools;
 
 namespace EmoteSync
 {
@@ -26,8 +26,8 @@ namespace EmoteSync
         /// game renames one, the static initializer throws and every member of Game becomes
         /// unusable, not just that one.
         /// </summary>
-        private static readonly HarmonyAccess.FieldRef<PlayerAnimationController, Animator> AnimatorField =
-            HarmonyAccess.FieldRefAccess<PlayerAnimationController, Animator>("_animator");
+        private static readonly AccessTools.FieldRef<PlayerAnimationController, Animator> AnimatorField =
+            AccessTools.FieldRefAccess<PlayerAnimationController, Animator>("_animator");
         /// <summary>
         /// Each SteamID's name as last seen on the player panel, for when the panel
         /// no longer lists them.
@@ -67,40 +67,40 @@ namespace EmoteSync
                 ? stamped : PeldaDex.Shared.PlayerNames.Plain(LobbyChannel.NameOf(id));
         }
 
-        private static readonly HarmonyAccess.FieldRef<PlayerAnimationController, NetworkAnimator> NetAnimatorField =
-            HarmonyAccess.FieldRefAccess<PlayerAnimationController, NetworkAnimator>("_networkAnimator");
-        private static readonly HarmonyAccess.FieldRef<PlayerAnimationController, EmoteController> EmoteControllerField =
-            HarmonyAccess.FieldRefAccess<PlayerAnimationController, EmoteController>("_emoteController");
+        private static readonly AccessTools.FieldRef<PlayerAnimationController, NetworkAnimator> NetAnimatorField =
+            AccessTools.FieldRefAccess<PlayerAnimationController, NetworkAnimator>("_networkAnimator");
+        private static readonly AccessTools.FieldRef<PlayerAnimationController, EmoteController> EmoteControllerField =
+            AccessTools.FieldRefAccess<PlayerAnimationController, EmoteController>("_emoteController");
         private static readonly System.Action<EmoteController, int> SetEmoteAnimMethod =
-            HarmonyAccess.MethodDelegate<System.Action<EmoteController, int>>(
-                HarmonyAccess.Method(typeof(EmoteController), "SetEmoteAnim"));
+            AccessTools.MethodDelegate<System.Action<EmoteController, int>>(
+                AccessTools.Method(typeof(EmoteController), "SetEmoteAnim"));
 
         /// <summary>
         /// These public refs are read and written by focus-joining code. Assigning through the ref
         /// changes the controller's private field directly.
         /// </summary>
-        public static readonly HarmonyAccess.FieldRef<PlayerFocusController, bool> IsFocusChange =
-            HarmonyAccess.FieldRefAccess<PlayerFocusController, bool>("_isFocusChange");
-        public static readonly HarmonyAccess.FieldRef<PlayerFocusController, List<FocusType>> SimpledFocusTypes =
-            HarmonyAccess.FieldRefAccess<PlayerFocusController, List<FocusType>>("_simpledFocusTypes");
-        public static readonly HarmonyAccess.FieldRef<PlayerFocusController, int> FocusMainIndex =
-            HarmonyAccess.FieldRefAccess<PlayerFocusController, int>("_currentFocusMainIndex");
-        public static readonly HarmonyAccess.FieldRef<PlayerFocusController, FocusAreaController> ActiveFocusArea =
-            HarmonyAccess.FieldRefAccess<PlayerFocusController, FocusAreaController>("_activeFocusAreaController");
+        public static readonly AccessTools.FieldRef<PlayerFocusController, bool> IsFocusChange =
+            AccessTools.FieldRefAccess<PlayerFocusController, bool>("_isFocusChange");
+        public static readonly AccessTools.FieldRef<PlayerFocusController, List<FocusType>> SimpledFocusTypes =
+            AccessTools.FieldRefAccess<PlayerFocusController, List<FocusType>>("_simpledFocusTypes");
+        public static readonly AccessTools.FieldRef<PlayerFocusController, int> FocusMainIndex =
+            AccessTools.FieldRefAccess<PlayerFocusController, int>("_currentFocusMainIndex");
+        public static readonly AccessTools.FieldRef<PlayerFocusController, FocusAreaController> ActiveFocusArea =
+            AccessTools.FieldRefAccess<PlayerFocusController, FocusAreaController>("_activeFocusAreaController");
         private static readonly System.Action<PlayerFocusController, FocusAreaController> SetCurrentFocusAreaMethod =
-            HarmonyAccess.MethodDelegate<System.Action<PlayerFocusController, FocusAreaController>>(
-                HarmonyAccess.PropertySetter(typeof(PlayerFocusController), nameof(PlayerFocusController.CurrentFocusAreaController)));
+            AccessTools.MethodDelegate<System.Action<PlayerFocusController, FocusAreaController>>(
+                AccessTools.PropertySetter(typeof(PlayerFocusController), nameof(PlayerFocusController.CurrentFocusAreaController)));
         private static readonly System.Func<PlayerFocusController, bool> IsFocusableMethod =
-            HarmonyAccess.MethodDelegate<System.Func<PlayerFocusController, bool>>(
-                HarmonyAccess.Method(typeof(PlayerFocusController), "IsFocusable"));
-        public static readonly HarmonyAccess.FieldRef<GameSettings, List<int>> LandFocusAnims =
-            HarmonyAccess.FieldRefAccess<GameSettings, List<int>>("_animationStates");
-        public static readonly HarmonyAccess.FieldRef<GameSettings, List<int>> WaterFocusAnims =
-            HarmonyAccess.FieldRefAccess<GameSettings, List<int>>("_animationStatesWater");
+            AccessTools.MethodDelegate<System.Func<PlayerFocusController, bool>>(
+                AccessTools.Method(typeof(PlayerFocusController), "IsFocusable"));
+        public static readonly AccessTools.FieldRef<GameSettings, List<int>> LandFocusAnims =
+            AccessTools.FieldRefAccess<GameSettings, List<int>>("_animationStates");
+        public static readonly AccessTools.FieldRef<GameSettings, List<int>> WaterFocusAnims =
+            AccessTools.FieldRefAccess<GameSettings, List<int>>("_animationStatesWater");
 
         private static readonly System.Action<PlayerFocusController> SetFocusMethod =
-            HarmonyAccess.MethodDelegate<System.Action<PlayerFocusController>>(
-                HarmonyAccess.Method(typeof(PlayerFocusController), "SetFocus"));
+            AccessTools.MethodDelegate<System.Action<PlayerFocusController>>(
+                AccessTools.Method(typeof(PlayerFocusController), "SetFocus"));
 
         /// <summary>
         /// Starts the focus at FocusMainIndex, as the game does when the player picks one.

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using BepInEx;
 using BepInEx.Bootstrap;
-using UnityEngine;
 using UnityEngine.EventSystems;
 
 namespace EmoteSync

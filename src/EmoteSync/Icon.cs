@@ -1,9 +1,3 @@
-using PeldaDex.Shared;
-using PurrNet;
-using PurrNet.Modules;
-using Steamworks;
-using UnityEngine;
-
 namespace EmoteSync
 {
     /// <summary>

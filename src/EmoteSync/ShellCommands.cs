@@ -1,6 +1,5 @@
 using System.Linq;
 using PeldaDex.Shared;
-using UnityEngine;
 
 namespace EmoteSync
 {

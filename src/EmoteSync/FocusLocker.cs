@@ -35,8 +35,8 @@ namespace EmoteSync {
                 if (entry.Focus == null || entry.Player == null || entry.Animator == null || !entry.Animator.isActiveAndEnabled) continue;
                 // The local player counts only by IsFocus; others also count when their animator
                 // state is a known focus state.
-                bool ours = entry.Player == main ? entry.Focus.IsFocus : entry.Focus.IsFocus || _focusAnims.Contains(entry.Animator.GetInteger(Game.AnimStateParam));
-                if (!ours || entry.Animator.IsInTransition(0)) { entry.Hash = 0; continue; }
+                bool focusing = entry.Player == main ? entry.Focus.IsFocus : entry.Focus.IsFocus || _focusAnims.Contains(entry.Animator.GetInteger(Game.AnimStateParam));
+                if (!focusing || entry.Animator.IsInTransition(0)) { entry.Hash = 0; continue; }
                 AnimatorStateInfo state = entry.Animator.GetCurrentAnimatorStateInfo(0);
                 if (state.fullPathHash != entry.Hash) { entry.Hash = state.fullPathHash; entry.Fixes = 0; entry.SettledAt = Time.unscaledTime + SettleSeconds; }   // a new run
                 if (Time.unscaledTime < entry.SettledAt) continue;       // the run has only just started

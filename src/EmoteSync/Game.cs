@@ -32,7 +32,7 @@ namespace EmoteSync
         /// Each SteamID's name as last seen on the player panel, for when the panel
         /// no longer lists them.
         /// </summary>
-        private static readonly Dictionary<ulong, string> NameTags = new Dictionary<ulong, string>();
+        private static readonly Dictionary<ulong, string> LastSeenNames = new Dictionary<ulong, string>();
 
         /// <summary>
         /// Who a SteamID is, as the game shows them.
@@ -56,15 +56,15 @@ namespace EmoteSync
                     if (name != null)
                     {
                         // Stored so the name can still be shown after the panel drops the player.
-                        NameTags[id.m_SteamID] = name;
+                        LastSeenNames[id.m_SteamID] = name;
                         return name;
                     }
                 }
             }
             catch (System.Exception) { }
             // Fallback order: the last name seen on the panel first, then the Steam persona name.
-            return NameTags.TryGetValue(id.m_SteamID, out var stamped)
-                ? stamped : PeldaDex.Shared.PlayerNames.Plain(LobbyChannel.NameOf(id));
+            return LastSeenNames.TryGetValue(id.m_SteamID, out var lastSeen)
+                ? lastSeen : PeldaDex.Shared.PlayerNames.Plain(LobbyChannel.NameOf(id));
         }
 
         private static readonly AccessTools.FieldRef<PlayerAnimationController, NetworkAnimator> NetAnimatorField =

@@ -36,8 +36,7 @@ namespace PeldaDex.Shared
         public static void HandBackKeys()
         {
             // Starts from 0 when nothing is stored yet.
-            int n = HandBackCount;
-            AppDomain.CurrentDomain.SetData(HandBackKey, n + 1);
+            AppDomain.CurrentDomain.SetData(HandBackKey, HandBackCount + 1);
         }
 
         public static int HandBackCount

@@ -18,7 +18,7 @@ namespace PeldaDex.Shared
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             // The highest sorting order a canvas accepts, so this blocker sits above every other
             // overlay canvas.
-            canvas.sortingOrder = 32767;
+            canvas.sortingOrder = short.MaxValue;
             // Without a raycaster the Image would never receive a pointer hit.
             _root.AddComponent<GraphicRaycaster>();
             // The click has to fall somewhere to be caught; this is the panel's footprint, not a visible box.

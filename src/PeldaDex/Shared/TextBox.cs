@@ -103,7 +103,7 @@ namespace PeldaDex.Shared
             Object.DontDestroyOnLoad(_root);
             Canvas canvas = _root.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = 32766;   // just under the ClickBlocker's canvas
+            canvas.sortingOrder = short.MaxValue - 1;   // just under the ClickBlocker's canvas
             // 1920x1080 reference resolution, matched on height.
             CanvasScaler scaler = _root.AddComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;

@@ -43,7 +43,7 @@ namespace EmoteSync
             // Outside a lobby there is no group to list.
             if (!sync.InLobby) return " It starts when you join a session.";
             // Tags are removed from each name and the result is trimmed before listing.
-            var others = sync.GroupIds.Select(id => PlayerNames.WithoutTags(Game.PlayerName(new Steamworks.CSteamID(id))).Trim()).ToList();
+            var others = sync.GroupIds.Select(id => SyncController.Name(new Steamworks.CSteamID(id))).ToList();
             return others.Count > 0 ? " In sync with: " + string.Join(", ", others) + "." : " Nobody else has it on yet.";
         }
     }

@@ -176,7 +176,8 @@ namespace EmoteSync
 
         private static Rect Centred(float top, Vector2 size) => new Rect((Screen.width - size.x) / 2f, top, size.x, size.y);
 
-        private static string Name(CSteamID id) => PlayerNames.WithoutTags(Game.PlayerName(id)).Trim();
+        /// <summary>A player's name as shown in the window and the notices: tags removed, trimmed.</summary>
+        public static string Name(CSteamID id) => PlayerNames.WithoutTags(Game.PlayerName(id)).Trim();
 
         private void Notice(string text)
         {

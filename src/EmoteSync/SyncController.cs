@@ -62,6 +62,8 @@ namespace EmoteSync
         private bool Grouped => IsOn && InLobby && _group.Count > 0;
         private bool PanelShown => IsOn && _panelOpen && !PanelStack.Hidden;
         private bool PromptShown => _waitingFor != null && !PanelStack.Hidden;
+        /// <summary>The focus being joined, as the prompt and the notices name it.</summary>
+        private string JoinFocusName => $"{Name(_joinFrom)}'s {Game.FocusName(_joinType)}";
 
         private void Awake()
         {
@@ -154,7 +156,7 @@ namespace EmoteSync
             if (Plugin.Settings.ShowNotices.Value && Time.unscaledTime < _noticeUntil)
                 _notice.Draw(Centred(NoticeTop, _notice.Measure(_noticeText)), _noticeText);
             if (!PromptShown) return;
-            string prompt = $"Joining {Name(_joinFrom)}'s {Game.FocusName(_joinType)} once {_waitingFor}." + (_canClear ? "\n<b>Join now</b>" : "");
+            string prompt = $"Joining {JoinFocusName} once {_waitingFor}." + (_canClear ? "\n<b>Join now</b>" : "");
             _promptRect = Centred(PromptTop, _prompt.Measure(prompt));
             Event e = Event.current;
             if (_canClear && e.type == EventType.MouseDown && e.button == 0 && _promptRect.Contains(e.mousePosition))
@@ -274,8 +276,7 @@ namespace EmoteSync
             bool done = joined || why == null || Time.unscaledTime >= _joinUntil;
             _waitingFor = done ? null : why;
             if (!done) return;
-            string focusName = $"{Name(_joinFrom)}'s {Game.FocusName(_joinType)}";
-            Notice(joined ? $"Joined {focusName}." : why == null ? $"Can't join {focusName} here." : $"Gave up joining {focusName} ({why} first).");
+            Notice(joined ? $"Joined {JoinFocusName}." : why == null ? $"Can't join {JoinFocusName} here." : $"Gave up joining {JoinFocusName} ({why} first).");
         }
     }
 }
